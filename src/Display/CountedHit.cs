@@ -12,6 +12,9 @@ using PerfectRandom.Sulfur.Core.Weapons;
 
 namespace NumbersGuy.Display;
 
+/// <summary>How a hit came about: from the shot itself, a periodic tick, inside another hit, or as an add-on.</summary>
+internal enum HitRole { Shot, Periodic, Nested, AddOn }
+
 /// <summary>
 /// One hit as the formula counts it. <see cref="CritChance"/> helps decide whether a later
 /// hit of the same shot counts as an add-on.

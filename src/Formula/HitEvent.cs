@@ -5,6 +5,15 @@
  */
 namespace NumbersGuy.Formula
 {
+    /// The body part a hit landed on.
+    internal enum BodyPart { None, Eye, Head, Thorax, Body, Groin, Arm, Leg, Other }
+
+    /// How a token reads: a plain number, a factor that raises or lowers the damage, an operator or the result.
+    internal enum TokenTone { Plain, Up, Down, Operator, Result }
+
+    /// The text for a key, or the English fallback.
+    internal delegate string TextLookup(string key, string fallback);
+
     /// The terms behind one damage arrival.
     internal sealed class HitTerms
     {

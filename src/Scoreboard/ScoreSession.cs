@@ -12,6 +12,9 @@ using NumbersGuy.Formula;
 
 namespace NumbersGuy.Scoreboard
 {
+    /// The board's body-part groups, in the order the card lists them.
+    internal enum PartGroup { Eye, Head, Chest, Body, Limbs, Other }
+
     /// One weapon's section of the board.
     internal sealed class ScoreSession
     {
