@@ -1,6 +1,5 @@
 // Test helper: loads the plugin into the example's stand-in game as the example does, in a fresh
 // game folder, and captures what the game and the plugin print.
-using BepInEx;
 using NumbersGuy.Example;
 using UnityEngine;
 
@@ -12,7 +11,6 @@ internal sealed class Overlay : IDisposable
 {
     private readonly TextWriter _console = Console.Out;
     private readonly StringWriter _output = new();
-    private readonly BaseUnityPlugin _plugin;
 
     public readonly Game Game;
     /// <summary>What loading the plugin and the first frame printed.</summary>
@@ -28,7 +26,7 @@ internal sealed class Overlay : IDisposable
         var sections = config.Select(c => c.Split('.', 2)).GroupBy(c => c[0]);
         File.WriteAllLines(ConfigPath, sections.SelectMany(s => new[] { "[" + s.Key + "]" }.Concat(s.Select(c => c[1].Replace("=", " = ")))));
         Game = new Game();
-        _plugin = Game.LoadPlugin(typeof(Plugin).Assembly.Location).Single();
+        Game.LoadPlugin(typeof(Plugin).Assembly.Location).Single();
         Frame.Step(Game.FrameSeconds);
         LoadLog = _output.ToString();
     }
@@ -47,9 +45,10 @@ internal sealed class Overlay : IDisposable
     public static List<string> Texts(string printed) =>
         printed.Split('\n').Where(l => l.StartsWith("  ") && l.Contains(": ")).Select(l => l.Substring(l.IndexOf(": ") + 2).TrimEnd('\r')).ToList();
 
+    /// <summary>Unloads the plugin and destroys every object the test left, so the next test starts on an empty screen.</summary>
     public void Dispose()
     {
-        UnityEngine.Object.Destroy(_plugin.gameObject);
+        foreach (var root in Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.transform.parent == null)) UnityEngine.Object.Destroy(root);
         Frame.Step(Game.FrameSeconds);
         Console.SetOut(_console);
     }
