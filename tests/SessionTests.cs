@@ -115,3 +115,29 @@ public class SessionTests
         Assert.Equal(6, s.Version);
     }
 }
+
+public class RedrawGateTests
+{
+    [Fact]
+    public void TheGateOpensOnlyForAChangeOfWhatIsDrawn()
+    {
+        I2.Loc.LocalizationManager.AddLanguage("French", "fr", new Dictionary<string, string>());
+        NumbersGuy.Localization.LangText.Forget();
+        var gate = new RedrawGate();
+        var s = new ScoreSession(new WeaponInfo(), 0f, null, null);
+        Assert.True(gate.Changed(s, false, "F9"));
+        Assert.False(gate.Changed(s, false, "F9"));
+        s.AddShot();
+        Assert.True(gate.Changed(s, false, "F9"));
+        Assert.True(gate.Changed(s, true, "F9"));
+        Assert.True(gate.Changed(s, true, "F7"));
+        Assert.True(gate.Changed(new ScoreSession(new WeaponInfo(), 0f, null, null), true, "F7"));
+        gate.Invalidate();
+        Assert.True(gate.Changed(s, true, "F7"));
+        I2.Loc.LocalizationManager.CurrentLanguageCode = "fr";
+        NumbersGuy.Localization.LangText.Reload(null);
+        Assert.True(gate.Changed(s, true, "F7"));
+        Assert.False(gate.Changed(s, true, "F7"));
+        NumbersGuy.Localization.LangText.Forget();
+    }
+}
