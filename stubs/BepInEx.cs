@@ -81,32 +81,25 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigEntry<T>
     {
-        internal ConfigEntry(string section, string key, T defaultValue, string description)
+        internal ConfigEntry(T defaultValue)
         {
-            Section = section;
-            Key = key;
-            DefaultValue = defaultValue;
-            Description = description;
             Value = defaultValue;
         }
 
-        public string Section { get; }
-        public string Key { get; }
-        public T DefaultValue { get; }
-        public string Description { get; }
         public T Value { get; set; }
     }
 
     public sealed class ConfigFile
     {
         private static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
+        private readonly string _path;
         private readonly BepInPlugin _owner;
         private readonly Dictionary<string, string> _read = new Dictionary<string, string>();
         private readonly List<(string Section, string Key, string Text)> _entries = new List<(string, string, string)>();
 
         public ConfigFile(string configPath, BepInPlugin owner)
         {
-            ConfigFilePath = configPath;
+            _path = configPath;
             _owner = owner;
             if (!File.Exists(configPath)) return;
             string section = "";
@@ -122,12 +115,10 @@ namespace BepInEx.Configuration
             }
         }
 
-        public string ConfigFilePath { get; }
-
         /// <summary>The value the file holds for the entry, else its default; the file is then written with every entry bound so far.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T>(section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(defaultValue);
             if (_read.TryGetValue(section + "\n" + key, out var text))
             {
                 try { entry.Value = (T)Parse(typeof(T), text); }
@@ -150,8 +141,8 @@ namespace BepInEx.Configuration
                 text.Append("\n[").Append(section).Append("]\n");
                 foreach (var entry in _entries.Where(e => e.Section == section)) text.Append('\n').Append(entry.Text).Append('\n');
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
-            File.WriteAllText(ConfigFilePath, text.ToString());
+            Directory.CreateDirectory(Path.GetDirectoryName(_path));
+            File.WriteAllText(_path, text.ToString());
         }
 
         private static object Parse(Type type, string text)
@@ -179,9 +170,9 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string _source;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { _source = sourceName; }
 
         public void LogInfo(object data) { Write("Info", data); }
         public void LogWarning(object data) { Write("Warning", data); }
@@ -189,7 +180,7 @@ namespace BepInEx.Logging
 
         private void Write(string level, object data)
         {
-            Console.Out.WriteLine("[" + level + ":" + SourceName + "] " + data);
+            Console.Out.WriteLine("[" + level + ":" + _source + "] " + data);
         }
     }
 }

@@ -24,7 +24,7 @@ namespace PerfectRandom.Sulfur.Core
     }
 
     public enum GameState { MainMenu, Loading, Level }
-    public enum LockStatePadlock { LockOnHud, LockOnAll, LockOnMenu }
+    public enum LockStatePadlock { LockOnHud, LockOnAll }
     public enum FontStyle { Latin, Regular, Semibold }
     public enum DamageType { Normal, Fire, Frost, Dark, Holy, Poison, Electric, Explosive, Bleed }
 

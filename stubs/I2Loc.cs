@@ -32,8 +32,6 @@ namespace I2.Loc
 
         public static void AddAsset(Object asset) { Assets.Add(asset); }
 
-        public static string CurrentLanguage => _current?.Name;
-
         /// <summary>Setting an unknown code is ignored, as the game offers only its languages.</summary>
         public static string CurrentLanguageCode
         {

@@ -271,16 +271,12 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float deltaTime { get; private set; }
         public static int frameCount { get; private set; }
 
         internal static void Advance(float seconds)
         {
             frameCount++;
-            deltaTime = seconds;
-            time += seconds;
             unscaledTime += seconds;
         }
     }
@@ -335,7 +331,6 @@ namespace UnityEngine
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public override string ToString() => "(" + x + ", " + y + ")";
     }
 
     public struct Vector3
@@ -377,41 +372,29 @@ namespace UnityEngine
 
     public sealed class Texture2D : Object
     {
-        private Color32[] _pixels;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
-        {
-            this.width = width;
-            this.height = height;
-            _pixels = new Color32[width * height];
-        }
+        private bool _readable = true;
 
-        public int width { get; }
-        public int height { get; }
-        public bool isReadable { get; private set; } = true;
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
+
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; }
 
         public void SetPixels32(Color32[] pixels)
         {
-            if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable");
-            _pixels = (Color32[])pixels.Clone();
+            if (!_readable) throw new InvalidOperationException("Texture '" + name + "' is not readable");
         }
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
-            if (makeNoLongerReadable) isReadable = false;
+            if (makeNoLongerReadable) _readable = false;
         }
     }
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector4 border { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
-            return new Sprite { texture = texture, rect = rect, border = border };
+            return new Sprite();
         }
     }
 
@@ -452,7 +435,6 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public bool HasProperty(int id) => shader != null && shader.Properties.Contains(id);
         public void EnableKeyword(string keyword) { _keywords.Add(keyword); }
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public void SetColor(int id, Color value) { _values[id] = value; }
         public void SetFloat(int id, float value) { _values[id] = value; }
     }
