@@ -95,7 +95,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        internal IEnumerable<Component> Components => _components;
 
         public void SetActive(bool value) { _active = value; }
 
@@ -125,7 +124,7 @@ namespace UnityEngine
             if (Destroyed) return;
             foreach (var child in transform.Children.ToList()) child.gameObject.DestroyNow();
             foreach (var component in _components.ToList()) component.DestroyNow();
-            transform.SetParent(null);
+            transform.SetParent(null, true);
             base.DestroyNow();
         }
     }
@@ -152,8 +151,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
-
-        public void SetParent(Transform newParent) { SetParent(newParent, true); }
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
