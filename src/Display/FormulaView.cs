@@ -165,6 +165,8 @@ internal sealed class FormulaView
             _pending = line;
             return;
         }
+        // A line applied now replaces any parked one, which is older.
+        _pending = null;
         Apply(line, now);
     }
 
