@@ -77,6 +77,8 @@ public class FormulaBuilderTests
         Assert.Equal("per pellet|leg (3)|body (2)|head (2)|head crit (1)|resistance 50%|fire add-on|", Labels(line));
         Assert.Equal(new[] { TokenTone.Down, TokenTone.Plain, TokenTone.Up, TokenTone.Up }, line.Tokens.Where(t => t.Key.StartsWith("pg")).Select(t => t.Tone));
         Assert.True(line.HasCrit);
+        // an add-on without a damage type is summed under an empty name
+        Assert.Equal("10 × ( 1×2 ) × 0.5 + 3 = 13", Build(Pellet(BodyPart.Body, 1), Pellet(BodyPart.Body, 1), Hit(3, 3, null)).Text);
     }
 
     [Fact]

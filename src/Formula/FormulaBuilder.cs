@@ -277,8 +277,10 @@ namespace NumbersGuy.Formula
             Dictionary<string, float> addOnSum = new Dictionary<string, float>();
             for (int i = 0; i < addOns.Count; i++)
             {
-                if (!addOnSum.ContainsKey(addOns[i].DamageType)) { addOnSum[addOns[i].DamageType] = 0f; typeOrder.Add(addOns[i].DamageType); }
-                addOnSum[addOns[i].DamageType] += addOns[i].Final;
+                // A null type is summed under the empty name that TypeName gives it.
+                string type = addOns[i].DamageType ?? "";
+                if (!addOnSum.ContainsKey(type)) { addOnSum[type] = 0f; typeOrder.Add(type); }
+                addOnSum[type] += addOns[i].Final;
             }
             for (int i = 0; i < typeOrder.Count; i++)
             {
