@@ -184,9 +184,10 @@ namespace NumbersGuy.Display
             }
             else if (_shadow == null)
             {
-                // The copy takes the main label's current size and alignment; later SetFontSize
-                // and SetStyle calls update both.
+                // The copy takes the main label's current size, alignment and style; later
+                // SetFontSize and SetStyle calls update both.
                 _shadow = CreateText(Rect, "Shadow", font, _main.fontSize, _main.alignment);
+                _shadow.fontStyle = _main.fontStyle;
                 _shadow.transform.SetAsFirstSibling();  // behind the text
                 ((RectTransform)_shadow.transform).anchoredPosition = CopyOffset;
                 _shadow.text = _main.text;
