@@ -154,10 +154,10 @@ namespace NumbersGuy.Display
                         // The last resort is half an em of blank space, so the column keeps its
                         // width.
                         break;
-                    case '●': // bullet, else the dot from a fallback
+                    case '●': // bullet, else the dot from a fallback, else its width as blank space
                         if (Has(font, '•')) Builder.Append('•');
                         else if (Reachable(font, c)) Builder.Append(c);
-                        else { covered = false; }
+                        else { Builder.Append("<space=0.5em>"); covered = false; }
                         break;
                     default: // ideographic space: an em of space
                         // The ideographic space never breaks coverage, since it becomes an em of
