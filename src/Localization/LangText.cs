@@ -71,6 +71,8 @@ namespace NumbersGuy.Localization
         private static void LoadFirstMatch(string pluginDirectory,
             string code, bool requested)
         {
+            // A note from a fallback level is not about the requested catalog.
+            if (requested) LastLoadNote = null;
             // The first directory whose file yields at least one entry wins; later directories are
             // not read.
             foreach (string directory in CandidateDirectories(pluginDirectory))
