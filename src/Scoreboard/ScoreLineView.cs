@@ -102,7 +102,7 @@ internal sealed class ScoreLineView
 
         // 値を区切り記号でつないで 1 行目にする
         string separator = Separator(_top);
-        var first = ScoreText.Tint("#f2b75e", s.HasRate ? ScoreText.Dps(s.Dps) : "—") + " DPS"
+        var first = ScoreText.Tint(ScoreText.Gold, s.HasRate ? ScoreText.Dps(s.Dps) : "—") + " DPS"
             + separator + ScoreText.Amount(s.TotalDamage)
             + separator + ScoreText.Seconds(s.Duration)
             + separator + ScoreText.L("score.hits", "Hits") + " "
@@ -136,11 +136,11 @@ internal sealed class ScoreLineView
     private static string Parts(ScoreSession s)
     {
         int total = 0;
-        for (int i = 0; i < 6; i++) total += s.PartCount((PartGroup)i);
+        for (int i = 0; i < ScoreSession.PartGroupCount; i++) total += s.PartCount((PartGroup)i);
         // Returns an empty string when nothing has been hit, so the second line may end up empty.
         if (total == 0) return "";
         var line = "";
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < ScoreSession.PartGroupCount; i++)
         {
             int count = s.PartCount((PartGroup)i);
             if (count != 0)

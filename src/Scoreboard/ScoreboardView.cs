@@ -77,9 +77,9 @@ internal sealed class ScoreboardView
     /// _barParts, _legendSquares and _legendTexts are parallel arrays indexed by the PartGroup
     /// value.
     /// </summary>
-    private readonly Image[] _barParts = new Image[6];
-    private readonly Image[] _legendSquares = new Image[6];
-    private readonly TextMeshProUGUI[] _legendTexts = new TextMeshProUGUI[6];
+    private readonly Image[] _barParts = new Image[ScoreSession.PartGroupCount];
+    private readonly Image[] _legendSquares = new Image[ScoreSession.PartGroupCount];
+    private readonly TextMeshProUGUI[] _legendTexts = new TextMeshProUGUI[ScoreSession.PartGroupCount];
     /// <summary>
     /// _rows only grows; _rowCount is how many of its label/value pairs the current Show has used.
     /// </summary>
@@ -277,10 +277,10 @@ internal sealed class ScoreboardView
         int total = 0;
         // A zero total hides the bar and every legend entry and returns before any division by
         // total.
-        for (var p = 0; p < 6; p++) total += s.PartCount((PartGroup)p);
+        for (var p = 0; p < ScoreSession.PartGroupCount; p++) total += s.PartCount((PartGroup)p);
         bool any = total > 0;
         if (_bar.gameObject.activeSelf != any) _bar.gameObject.SetActive(any);
-        for (var p = 0; p < 6; p++)
+        for (var p = 0; p < ScoreSession.PartGroupCount; p++)
         {
             bool shown = any && s.PartCount((PartGroup)p) > 0;
             if (_legendSquares[p].gameObject.activeSelf != shown) _legendSquares[p].gameObject.SetActive(shown);
@@ -295,7 +295,7 @@ internal sealed class ScoreboardView
 
         //各部位の割合をそのまま横幅に写す
         float offset = 0f;
-        for (var p = 0; p < 6; p++)
+        for (var p = 0; p < ScoreSession.PartGroupCount; p++)
         {
             // Example: counts 3, 1, 0, 0, 0, 0 give total 4 and widths 0.75 × 270.44 ≈ 202.83 and
             // ≈ 67.61; zero-count groups get zero width, and the offsets add up to the full inner
@@ -316,7 +316,7 @@ internal sealed class ScoreboardView
         float cell = Width - Border * 2 - PadX * 2;
         float lineHeight = SmallFontSize * 1.55f;
         float gap = dot + 3f * Scale;
-        for (var p = 0; p < 6; p++)
+        for (var p = 0; p < ScoreSession.PartGroupCount; p++)
         {
             int count = s.PartCount((PartGroup)p);
             if (count == 0) continue;
