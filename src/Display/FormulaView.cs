@@ -624,10 +624,9 @@ internal sealed class FormulaView
     /// </summary>
     static float ReadShake(float p)
     {
-        float[] keys = ShakeKeys;
-        float scaled = p * (keys.Length - 1);
-        int i = Mathf.Min(keys.Length - 2, (int)scaled);
-        return Mathf.Lerp(keys[i], keys[i + 1], scaled - i);
+        float scaled = p * (ShakeKeys.Length - 1);
+        int i = Mathf.Min(ShakeKeys.Length - 2, (int)scaled);
+        return Mathf.Lerp(ShakeKeys[i], ShakeKeys[i + 1], scaled - i);
     }
 
     /// <summary>

@@ -133,10 +133,9 @@ namespace NumbersGuy.Display
         {
             UseFont(Pick());
             // Fit the string to the label with the selected font before rendering.
-            bool trimmed;
             // Fitted against _current, just set by Pick and UseFont, so the fit matches the face
             // drawn.
-            string fitted = UiKit.Fit(_current, _text, out trimmed);
+            string fitted = UiKit.Fit(_current, _text, out _);
             _main.text = fitted;
             // The shadow copy, when present, mirrors the fitted text.
             if (_shadow != null) _shadow.text = fitted;

@@ -313,7 +313,6 @@ internal sealed class ScoreboardView
         // Each square is RowGap wide, its label starts 3 × Scale past it (gap ≈ 13.01), and legend
         // lines are 1.55 × the small font, about 20.17 high.
         float dot = RowGap;
-        float cell = Width - Border * 2 - PadX * 2;
         float lineHeight = SmallFontSize * 1.55f;
         float gap = dot + 3f * Scale;
         for (var p = 0; p < ScoreSession.PartGroupCount; p++)
@@ -326,7 +325,7 @@ internal sealed class ScoreboardView
             float used = gap + width;
             // Wraps only when the line already holds an entry, so an entry wider than the card
             // still gets a line of its own.
-            if (x > left && x + used > left + cell)
+            if (x > left && x + used > left + innerWidth)
             {
                 x = left;
                 _y += lineHeight;
