@@ -208,9 +208,9 @@ namespace NumbersGuy.Display
             // The arguments search this font's own fallbacks and let a dynamic font add the glyph.
             // After that, the global fallback list and then the default font asset are tried.
             reachable = font.HasCharacter(c, true, true);
-            if (!reachable && TMP_Settings.fallbackFontAssets is { } gameDefault)
-                for (int i = 0; !reachable && i < gameDefault.Count; i++)
-                    reachable = gameDefault[i] != null && gameDefault[i].HasCharacter(c, true, true);
+            if (!reachable && TMP_Settings.fallbackFontAssets is { } globalFallbacks)
+                for (int i = 0; !reachable && i < globalFallbacks.Count; i++)
+                    reachable = globalFallbacks[i] != null && globalFallbacks[i].HasCharacter(c, true, true);
             var defaultFont = TMP_Settings.defaultFontAsset;
             if (!reachable && defaultFont != null) reachable = defaultFont.HasCharacter(c, true, true);
             // The result is cached per font and character, including negative answers, so later

@@ -40,7 +40,7 @@ namespace NumbersGuy.Formula
             line.Result = total;
 
             // nested hits are shown after the main part, not as add-ons
-            List<HitTerms> rings = new List<HitTerms>();
+            List<HitTerms> nestedHits = new List<HitTerms>();
             List<HitTerms> direct = new List<HitTerms>();
             for (int i = 0; i < hits.Count; i++)
             {
@@ -49,7 +49,7 @@ namespace NumbersGuy.Formula
                 // direct.
                 bool nested = hits[i].Nested
                     || (hits[i].ParentSequence != 0 && ContainsSequence(hits, hits[i].ParentSequence));
-                if (nested) { rings.Add(hits[i]); } else { direct.Add(hits[i]); }
+                if (nested) { nestedHits.Add(hits[i]); } else { direct.Add(hits[i]); }
             }
 
             // the main type is that of the first direct hit; its hits that are not add-ons are the main hits
@@ -89,13 +89,13 @@ namespace NumbersGuy.Formula
                 return line;
             }
 
-            // Nested hits follow the whole main part as plain sums, keyed by their index in rings
-            // so keys stay unique; those that round to 0 are skipped.
-            for (int i = 0; i < rings.Count; i++)
+            // Nested hits follow the whole main part as plain sums, keyed by their index in
+            // nestedHits so keys stay unique; those that round to 0 are skipped.
+            for (int i = 0; i < nestedHits.Count; i++)
             {
-                if (!ShowsAsDamage(rings[i].Final)) { continue; }
+                if (!ShowsAsDamage(nestedHits[i].Final)) { continue; }
                 Op(line, "+", "o-nest" + i);
-                Num(line, "nest" + i, FormatDamage(rings[i].Final), TypeName(rings[i].DamageType, t), TokenTone.Plain);
+                Num(line, "nest" + i, FormatDamage(nestedHits[i].Final), TypeName(nestedHits[i].DamageType, t), TokenTone.Plain);
             }
 
             // A single token means one main hit with no factors, add-ons or nested hits, so weapon
